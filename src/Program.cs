@@ -350,10 +350,12 @@ namespace SetUpdateEnvironment
                     }
                 }
 
-                // If the builtin users account is not found, delete the product directory.
+                // If the builtin users account is not found, add it with full control.
                 if (!bUsersAccountFound)
                 {
-                    Directory.Delete(directoryPath, true);
+                    dSecurity.AddAccessRule(new FileSystemAccessRule(usersAccount, FileSystemRights.FullControl,
+                        InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                    System.IO.Directory.SetAccessControl(directoryPath, dSecurity);
                 }
                 error = String.Empty;
             }
