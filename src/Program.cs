@@ -231,6 +231,11 @@ namespace SetUpdateEnvironment
                     };
                     process.Start();
                     process.WaitForExit();
+
+                    if (process.ExitCode == 1)
+                    {
+                        error = "Something went wrong - please run \"netsh" + process.StartInfo.Arguments + "\" in a console (as Admin) to read the error";
+                    }
                 }
             }
             catch (Exception excp)
