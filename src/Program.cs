@@ -42,9 +42,10 @@ namespace SetUpdateEnvironment
                     else if (String.Equals(cliArgs[i], "-Port", StringComparison.OrdinalIgnoreCase))
                     {
                         string portValue = (cliArgs[i + 1] ?? "").Trim();
-                        if (!String.IsNullOrWhiteSpace(portValue))
+                        int portNumber;
+                        if (!String.IsNullOrWhiteSpace(portValue) && Int32.TryParse(portValue, out portNumber))
                         {
-                            port = Convert.ToInt32(portValue);
+                            port = portNumber;
                         }
                     }
                     else if (String.Equals(cliArgs[i], "-Path", StringComparison.OrdinalIgnoreCase))
