@@ -61,7 +61,7 @@ namespace SetUpdateEnvironment
                         string protocolValue = (cliArgs[i + 1] ?? "").Trim();
                         if (!String.IsNullOrWhiteSpace(protocolValue))
                         {
-                            switch (protocolValue)
+                            switch (protocolValue.ToUpperInvariant())
                             {
                                 case "TCP":
                                     {

@@ -60,7 +60,7 @@ namespace SetUpdateEnvironment.Tests
         [Theory]
         [InlineData("UDP", "UDP")]
         [InlineData("TCP", "TCP")]
-        [InlineData("udp", "TCP")]
+        [InlineData("SCTP", "TCP")]
         public void PortBranchOpensThePortOnTheProtocolThenUpdatesTheFiles(string protocol, string logged)
         {
             string[] log = Run("-Port", "18033", "-Protocol", protocol);
