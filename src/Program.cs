@@ -333,8 +333,8 @@ namespace SetUpdateEnvironment
                     Directory.CreateDirectory(directoryPath);
                 }
 
-                SecurityIdentifier worldSID = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-                IdentityReference usersAccount = worldSID.Translate(typeof(System.Security.Principal.NTAccount));
+                SecurityIdentifier usersSID = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                IdentityReference usersAccount = usersSID.Translate(typeof(System.Security.Principal.NTAccount));
                 bool bUsersAccountFound = false;
 
                 DirectorySecurity dSecurity = System.IO.Directory.GetAccessControl(directoryPath);
